@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using McpBridge.Core;
@@ -93,7 +94,7 @@ public sealed partial class BridgeTools(FileService files,TaskManager tasks)
  [McpServerTool(Name="run_command"),Description("Start noninteractive PowerShell on the real Windows PC in absolute cwd, outside the client's workspace sandbox. Returns task ID; poll get_task for results. Timeout 1–86400 seconds.")]
  public CallToolResult RunCommand(string command,string cwd,int timeout_seconds=600)=>Result(()=>tasks.Start(command,cwd,timeout_seconds));
  [McpServerTool(Name="get_task"),Description("Retrieve MCP Bridge tasks started by run_command. No id: list retained tasks. With id: actual status, exit code, stdout/stderr chunks from cursor.")]
- public CallToolResult GetTask(string? id=null,long cursor=0)=>Result(()=>id==null?tasks.List():tasks.Get(id,cursor,limit:24000));
+ public CallToolResult GetTask(string? id=null,long cursor=0)=>Result(()=>id==null?tasks.List():tasks.Get(id,cursor,maxCharacters:24000));
  [McpServerTool(Name="stop_task"),Description("Stop an MCP Bridge task started by run_command and its owned child processes. Poll get_task for final state.")]
  public CallToolResult StopTask(string id)=>Result(()=>tasks.Stop(id));
 }
