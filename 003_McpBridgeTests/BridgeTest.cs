@@ -55,13 +55,15 @@ public abstract class BridgeTest : IAsyncLifetime
     protected async Task<string> Run(string command, int timeoutSeconds = 600) =>
         (await Call("run_command", ("command", command), ("cwd", Root), ("timeout_seconds", timeoutSeconds))).GetProperty("id").GetString()!;
 
+    protected static string State(JsonElement page) => page.GetProperty("task").GetProperty("state").GetString()!;
+
     // Polls get_task until the task has left the running state, for at most 30 seconds.
     protected async Task<JsonElement> Finished(string id)
     {
         for (var clock = Stopwatch.StartNew(); ; await Task.Delay(200))
         {
             var page = await Call("get_task", ("id", id));
-            if (page.GetProperty("task").GetProperty("state").GetString() != "running" || clock.Elapsed > TimeSpan.FromSeconds(30)) return page;
+            if (State(page) != "running" || clock.Elapsed > TimeSpan.FromSeconds(30)) return page;
         }
     }
 }

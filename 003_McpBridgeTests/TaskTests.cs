@@ -7,8 +7,6 @@ namespace McpBridge.Tests;
 
 public sealed class TaskTests : BridgeTest
 {
-    private static string State(JsonElement page) => page.GetProperty("task").GetProperty("state").GetString()!;
-
     private static string Output(JsonElement page, string channel) =>
         string.Concat(page.GetProperty("chunks").EnumerateArray().Where(c => c.GetProperty("channel").GetString() == channel).Select(c => c.GetProperty("text").GetString())).Trim();
 

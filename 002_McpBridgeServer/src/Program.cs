@@ -10,9 +10,9 @@ if(made)token=Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 var tasks=new TaskManager(new PowerShellLauncher(),(id,state)=>Console.Error.WriteLine($"{id} {state}"));
 var server=await BridgeServer.StartAsync(args.Length>0?int.Parse(args[0]):0,token!,new FileService(),tasks);
 Console.WriteLine(server.Url);if(made)Console.WriteLine(token);
-var stop=new TaskCompletionSource();
-using var interrupt=PosixSignalRegistration.Create(PosixSignal.SIGINT,c=>{c.Cancel=true;stop.TrySetResult();});
-using var terminate=PosixSignalRegistration.Create(PosixSignal.SIGTERM,c=>{c.Cancel=true;stop.TrySetResult();});
+var stop=new TaskCompletionSource();Action<PosixSignalContext> onSignal=c=>{c.Cancel=true;stop.TrySetResult();};
+using var interrupt=PosixSignalRegistration.Create(PosixSignal.SIGINT,onSignal);
+using var terminate=PosixSignalRegistration.Create(PosixSignal.SIGTERM,onSignal);
 await stop.Task;
 server.Quiesce();
 try{await tasks.DisposeAsync();}finally{await server.DisposeAsync();}
