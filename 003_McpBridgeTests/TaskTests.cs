@@ -20,6 +20,10 @@ public sealed class TaskTests : BridgeTest
         Assert.Equal(Root, Output(page, "stdout"));
         Assert.Equal("oops", Output(page, "stderr"));
         Assert.Contains((await Call("get_task")).EnumerateArray(), t => t.GetProperty("id").GetString() == id);
+        // A PowerShell error reaches stderr as text, not as serialized CLIXML.
+        var error = Output(await Finished(await Run("Write-Error oops")), "stderr");
+        Assert.Contains("oops", error);
+        Assert.DoesNotContain("CLIXML", error);
     }
 
     [Fact]

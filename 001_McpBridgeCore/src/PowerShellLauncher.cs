@@ -20,8 +20,9 @@ public sealed class PowerShellLauncher : IProcessLauncher
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
         };
-        // The command travels as base64 of its UTF-16LE bytes, so no quoting can alter it.
-        foreach (var argument in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(command)) }) info.ArgumentList.Add(argument);
+        // The command travels as base64 of its UTF-16LE bytes, so no quoting can alter it. Output
+        // format Text keeps errors plain on stderr; with an encoded command they would be CLIXML.
+        foreach (var argument in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-OutputFormat", "Text", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(command)) }) info.ArgumentList.Add(argument);
         var process = Process.Start(info)!;
         process.StandardInput.Close();
         return new Running(process);
