@@ -8,8 +8,6 @@ using McpBridge.Core;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text;
-#pragma warning disable ASPDEPR004
-#pragma warning disable ASPDEPR008
 using System.ComponentModel;
 
 namespace McpBridge.Server;
