@@ -77,17 +77,17 @@ public sealed class TaskManager(IProcessLauncher launcher, Action<string, string
         var process = entry.Process!;
         var stdout = Pump(entry, process.Stdout, "stdout");
         var stderr = Pump(entry, process.Stderr, "stderr");
-        using var stopPumps = new CancellationTokenSource();
+        using var stopTimeout = new CancellationTokenSource();
         try
         {
             try
             {
-                var waitOrTimeout = Task.WhenAny(process.Exit, Task.Delay(TimeSpan.FromSeconds(timeout), stopPumps.Token));
+                var waitOrTimeout = Task.WhenAny(process.Exit, Task.Delay(TimeSpan.FromSeconds(timeout), stopTimeout.Token));
                 if (await waitOrTimeout != process.Exit)
                     lock (gate) { entry.Reason ??= "timed_out"; process.Kill(); }
                 var code = await process.Exit;
                 lock (gate) entry.ExitCode = code;
-                stopPumps.Cancel();
+                stopTimeout.Cancel();
                 process.Kill();
                 // Output is drained for up to 5 seconds before the final state is written. A
                 // timeout here ends in the "unknown" state.
@@ -112,7 +112,7 @@ public sealed class TaskManager(IProcessLauncher launcher, Action<string, string
         }
         finally
         {
-            stopPumps.Cancel();
+            stopTimeout.Cancel();
             process.Dispose();
             try { await Task.WhenAll(stdout, stderr).WaitAsync(TimeSpan.FromSeconds(1)); } catch { }
             // Finished is set here, and only then can Cleanup remove the entry.
@@ -147,8 +147,8 @@ public sealed class TaskManager(IProcessLauncher launcher, Action<string, string
                 if (chars + chunk.Text.Length > maxCharacters) break;
                 chunks.Add(chunk); chars += chunk.Text.Length; next = chunk.Cursor + 1;
             }
-            // The first flag means output before the requested cursor was already dropped. The
-            // second means more retained output is left to fetch from the returned cursor.
+            // Dropped: output before the requested cursor was already dropped. More: retained
+            // output is left to fetch from the returned cursor.
             return new(entry.Info(), [.. chunks], next, first, cursor < first, next < entry.Next);
         }
     }
@@ -202,7 +202,7 @@ public sealed class TaskManager(IProcessLauncher launcher, Action<string, string
         public long Next;
         public int Bytes;
         /// <summary>
-        /// The last field is true only while a stop or timeout has been requested and the process
+        /// Stopping is true only while a stop or timeout has been requested and the process
         /// has not yet finished.
         /// </summary>
         public TaskInfo Info() => new(Id, State, ExitCode, Error, Created, Reason is not null && State == "running");
